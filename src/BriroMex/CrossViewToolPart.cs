@@ -86,6 +86,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             this.tbSortByField.Width = Unit.Pixel(250);
 
             this.tbGroupByField = new System.Web.UI.WebControls.TextBox();
+            this.tbGroupByField.ID = "tbGroupByField";
             this.tbGroupByField.ToolTip = "Group content by this field";
             this.tbGroupByField.Width = Unit.Pixel(250);
 
@@ -130,6 +131,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             this.tbList.Width = Unit.Pixel(250);
 
             this.tbQuery = new System.Web.UI.WebControls.TextBox();
+            this.tbQuery.ID = "tbQuery";
             this.tbQuery.ToolTip = "CAML Query";
             this.tbQuery.TextMode = TextBoxMode.MultiLine;
             this.tbQuery.Width = Unit.Pixel(250);
@@ -360,12 +362,10 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             tc.CssClass = "UserSectionBody";
             tc.Controls.Add(this.tbGroupByField);
 
-            // GroupBy stores "", "Web", "List" and "WebList", or else a field name. "" is not
-            // matched by any case, so it falls to default and shows as "Field" with an empty field
-            // box.
+            // GroupBy stores "" (None), "Web", "List" and "WebList", or else a field name.
             switch (wp.GroupBy)
             {
-                case "None":
+                case "":
                     this.cbGroupBy.SelectedValue = "None";
                     this.tbGroupByField.Text = "";
                     this.tbGroupByField.Enabled=false;
