@@ -132,10 +132,10 @@ namespace BriroMex.Tests
             return Page;
         }
 
-        /// <summary>The form control whose ID ends with this, or whose title is this.</summary>
+        /// <summary>The form control whose ID ends with this, or whose title is this (null if there is none).</summary>
         public HtmlNode Control(string key)
         {
-            return Page.DocumentNode.Descendants().First(n => n.Id.EndsWith("_" + key) || n.Id == key
+            return Page.DocumentNode.Descendants().FirstOrDefault(n => n.Id.EndsWith("_" + key) || n.Id == key
                 || n.GetAttributeValue("title", "") == key);
         }
 
@@ -165,7 +165,7 @@ namespace BriroMex.Tests
         /// <summary>The texts of a list's options, or of a check box or radio button list's labels (none when it is empty).</summary>
         public List<string> Items(string key)
         {
-            HtmlNode node = Page.DocumentNode.Descendants().FirstOrDefault(n => n.Id.EndsWith("_" + key));
+            HtmlNode node = Control(key);
             if (node == null)
                 return new List<string>();
             return node.Descendants(node.Name == "select" ? "option" : "label").Select(n => HtmlEntity.DeEntitize(n.InnerText)).ToList();
