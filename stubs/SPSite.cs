@@ -372,10 +372,11 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPField field = Fields.FirstOrDefault(f => f.InternalName == name)
-                    ?? Fields.FirstOrDefault(f => f.Title == name);
-                if (field != null)
+                if (Fields.ContainsField(name))
+                {
+                    SPField field = Fields.GetField(name);
                     return field.Parse(SPData.Attr(data, field.InternalName));
+                }
                 if (name == "EncodedAbsUrl")
                     return Web.Url + "/" + Uri.EscapeUriString(Url);
                 if (name == "DocIcon")
