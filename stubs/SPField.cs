@@ -2,6 +2,7 @@
 // fields, users, content types and permissions, read from the data file (see SPSite.cs).
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
@@ -201,13 +202,10 @@ namespace Microsoft.SharePoint
         }
     }
 
-    public class SPFieldCollection : IEnumerable<SPField>
+    public class SPFieldCollection : ReadOnlyCollection<SPField>
     {
-        private readonly List<SPField> fields;
-
-        internal SPFieldCollection(IEnumerable<XElement> data)
+        internal SPFieldCollection(IEnumerable<XElement> data) : base(data.Select(SPField.Create).ToList())
         {
-            fields = data.Select(SPField.Create).ToList();
         }
 
         /// <summary>The field with this display name.</summary>
@@ -215,7 +213,7 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                SPField field = fields.FirstOrDefault(f => f.Title == displayName);
+                SPField field = this.FirstOrDefault(f => f.Title == displayName);
                 if (field == null)
                     throw new ArgumentException("Field '" + displayName + "' does not exist.");
                 return field;
@@ -224,23 +222,13 @@ namespace Microsoft.SharePoint
 
         public bool ContainsField(string name)
         {
-            return fields.Any(f => f.InternalName == name || f.Title == name);
+            return this.Any(f => f.InternalName == name || f.Title == name);
         }
 
         /// <summary>The field with this internal name, else with this display name.</summary>
         public SPField GetField(string name)
         {
-            return fields.FirstOrDefault(f => f.InternalName == name) ?? this[name];
-        }
-
-        public IEnumerator<SPField> GetEnumerator()
-        {
-            return fields.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
+            return this.FirstOrDefault(f => f.InternalName == name) ?? this[name];
         }
     }
 
@@ -270,23 +258,10 @@ namespace Microsoft.SharePoint
         public bool Hidden { get; private set; }
     }
 
-    public class SPContentTypeCollection : IEnumerable<SPContentType>
+    public class SPContentTypeCollection : ReadOnlyCollection<SPContentType>
     {
-        private readonly List<SPContentType> types;
-
-        internal SPContentTypeCollection(List<SPContentType> types)
+        internal SPContentTypeCollection(IList<SPContentType> types) : base(types)
         {
-            this.types = types;
-        }
-
-        public IEnumerator<SPContentType> GetEnumerator()
-        {
-            return types.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 

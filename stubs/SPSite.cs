@@ -3,6 +3,7 @@
 // by the appSetting "SharePointDataFile" (relative to the application's folder); see README.md.
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Configuration;
 using System.Data;
 using System.Globalization;
@@ -225,13 +226,10 @@ namespace Microsoft.SharePoint
         public uint RowLimit { get; set; }
     }
 
-    public class SPListCollection : IEnumerable<SPList>
+    public class SPListCollection : ReadOnlyCollection<SPList>
     {
-        private readonly List<SPList> lists;
-
-        internal SPListCollection(List<SPList> lists)
+        internal SPListCollection(IList<SPList> lists) : base(lists)
         {
-            this.lists = lists;
         }
 
         public SPList this[string title]
@@ -246,20 +244,10 @@ namespace Microsoft.SharePoint
 
         private SPList Find(Func<SPList, bool> match, string name)
         {
-            SPList list = lists.FirstOrDefault(match);
+            SPList list = this.FirstOrDefault(match);
             if (list == null)
                 throw new ArgumentException("List '" + name + "' does not exist.");
             return list;
-        }
-
-        public IEnumerator<SPList> GetEnumerator()
-        {
-            return lists.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 
@@ -372,9 +360,10 @@ namespace Microsoft.SharePoint
         {
             get
             {
-                if (Fields.ContainsField(name))
+                SPFieldCollection fields = Fields;
+                if (fields.ContainsField(name))
                 {
-                    SPField field = Fields.GetField(name);
+                    SPField field = fields.GetField(name);
                     return field.Parse(SPData.Attr(data, field.InternalName));
                 }
                 if (name == "EncodedAbsUrl")
