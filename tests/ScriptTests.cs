@@ -45,9 +45,14 @@ namespace BriroMex.Tests
             });
         }
 
+        private IWebElement Option(string idEnd, string text)
+        {
+            return Find(idEnd).FindElements(By.TagName("option")).First(o => o.Text == text);
+        }
+
         private void Choose(string idEnd, string text)
         {
-            PostBack(() => Find(idEnd).FindElements(By.TagName("option")).First(o => o.Text == text).Click());
+            PostBack(() => Option(idEnd, text).Click());
         }
 
         /// <summary>Clicks the button that opens a dialog and works in the dialog until its OK closes it.</summary>
@@ -109,13 +114,12 @@ namespace BriroMex.Tests
         [Fact]
         public void GroupByFieldIsEnabledOnlyForField()
         {
-            IWebElement groupBy = Find("cbGroupBy");
             IWebElement field = Find("tbGroupByField");
 
-            groupBy.FindElements(By.TagName("option")).First(o => o.Text == "Field").Click();
+            Option("cbGroupBy", "Field").Click();
             Assert.True(field.Enabled);
             field.SendKeys("Title");
-            groupBy.FindElements(By.TagName("option")).First(o => o.Text == "Web").Click();
+            Option("cbGroupBy", "Web").Click();
             Assert.False(field.Enabled);
             Assert.Equal("", field.GetAttribute("value"));
         }
