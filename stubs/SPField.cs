@@ -274,7 +274,10 @@ namespace Microsoft.SharePoint
         FullMask = 0x7FFFFFFFFFFFFFFF
     }
 
-    /// <summary>A web or list: a login named in its DenyTo attribute has no permission on it, any other all.</summary>
+    /// <summary>
+    /// A web, list or item: a login named in the DenyTo attribute of it or of a web or list above it
+    /// has no permission on it, any other all.
+    /// </summary>
     public abstract class SPSecurableObject
     {
         protected readonly XElement Data;
@@ -286,7 +289,7 @@ namespace Microsoft.SharePoint
 
         public SPBasePermissions GetUserEffectivePermissions(string login)
         {
-            string[] denied = SPData.Attr(Data, "DenyTo", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+            IEnumerable<string> denied = Data.AncestorsAndSelf().SelectMany(e => SPData.Attr(e, "DenyTo", "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             return denied.Contains(login, StringComparer.OrdinalIgnoreCase) ? SPBasePermissions.EmptyMask : SPBasePermissions.FullMask;
         }
     }

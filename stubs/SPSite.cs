@@ -305,14 +305,11 @@ namespace Microsoft.SharePoint
     }
 
     /// <summary>An item: its values are the Item element's attributes, named by internal name.</summary>
-    public class SPListItem
+    public class SPListItem : SPSecurableObject
     {
-        private readonly XElement data;
-
-        internal SPListItem(SPList list, XElement data)
+        internal SPListItem(SPList list, XElement data) : base(data)
         {
             ParentList = list;
-            this.data = data;
         }
 
         public SPList ParentList { get; private set; }
@@ -329,7 +326,7 @@ namespace Microsoft.SharePoint
 
         public int ID
         {
-            get { return int.Parse(data.Attribute("ID").Value); }
+            get { return int.Parse(Data.Attribute("ID").Value); }
         }
 
         public string Title
@@ -340,7 +337,7 @@ namespace Microsoft.SharePoint
         /// <summary>Web-relative: the list's folder, then the document's file name or "ID_.000".</summary>
         public string Url
         {
-            get { return ParentList.Url + "/" + SPData.Attr(data, "FileLeafRef", ID + "_.000"); }
+            get { return ParentList.Url + "/" + SPData.Attr(Data, "FileLeafRef", ID + "_.000"); }
         }
 
         public SPAttachmentCollection Attachments
@@ -348,7 +345,7 @@ namespace Microsoft.SharePoint
             get
             {
                 return new SPAttachmentCollection(Web.Url + "/" + ParentList.Url + "/Attachments/" + ID + "/",
-                    data.Elements("Attachment").Select(a => a.Value).ToList());
+                    Data.Elements("Attachment").Select(a => a.Value).ToList());
             }
         }
 
@@ -364,15 +361,15 @@ namespace Microsoft.SharePoint
                 if (fields.ContainsField(name))
                 {
                     SPField field = fields.GetField(name);
-                    return field.Parse(SPData.Attr(data, field.InternalName));
+                    return field.Parse(SPData.Attr(Data, field.InternalName));
                 }
                 if (name == "EncodedAbsUrl")
                     return Web.Url + "/" + Uri.EscapeUriString(Url);
                 if (name == "DocIcon")
                     return Path.GetExtension(Url).TrimStart('.').ToLowerInvariant();
-                if (data.Attribute(name) == null)
+                if (Data.Attribute(name) == null)
                     throw new ArgumentException("Value does not fall within the expected range: " + name);
-                return data.Attribute(name).Value;
+                return Data.Attribute(name).Value;
             }
         }
     }
