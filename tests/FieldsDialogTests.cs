@@ -58,6 +58,14 @@ namespace BriroMex.Tests
         }
 
         [Fact]
+        public void ShowsTheNamesOfFAsText()
+        {
+            Open("a & <b>x</b>;x;Text;True|Title;Title;Text;True");
+
+            Assert.Equal(new List<string> { "a & <b>x</b>", "Title" }, browser.Items("cbSelectedFields"));
+        }
+
+        [Fact]
         public void MovesNoFieldPastTheEnds_RemovesOneAndClearsAll()
         {
             Open("A;a;Text;True|B;b;Text;True|C;c;Text;True|");

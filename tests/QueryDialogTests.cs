@@ -99,6 +99,26 @@ namespace BriroMex.Tests
         }
 
         [Fact]
+        public void ShowsTheConditionsOfQAsText_AndHandsThemBackUnchanged()
+        {
+            const string q = "Title Contains <b>x</b>^<Contains><FieldRef Name=\"Title\"/><Value Type=\"Text\">&lt;b&gt;x&lt;/b&gt;</Value></Contains>";
+            Open(q);
+
+            Assert.Equal(new List<string> { "Title Contains <b>x</b>" }, browser.Items("cbSelectedFields"));
+            Assert.Equal(q, browser.Value("tbQueryHelper"));
+        }
+
+        [Fact]
+        public void OffersTheLookupValuesThatTheUserMayView_OneWithoutTextAmongThem()
+        {
+            Open();
+            browser.Post("cbFields", "cbFields", browser.ItemValue("cbFields", "Department"));
+            browser.Post("cbCondition", "cbCondition", "Eq");
+
+            Assert.Equal(new List<string> { "Sales", "Research", "" }, browser.Items("cbValue"));
+        }
+
+        [Fact]
         public void RefusesARowWithoutItsFieldOrValue()
         {
             Open();

@@ -71,19 +71,21 @@ namespace BriroMex.Tests
         }
 
         [Fact]
-        public void ShowsAnImageUrlAsThePicture_LinkedToItsDescriptionOnlyWhenAsked()
+        public void ShowsAnImageUrlAsThePicture_LinkedToAWebAddressDescriptionOnlyWhenAsked()
         {
             List<FieldInfo> columns = new List<FieldInfo> { Field("Photo", "Photo", "URL") };
             string[] first = { Web, Orders, "1" };
             string[] second = { Web, Orders, "2" };
+            string[] script = { Web, Orders, "3" };
 
-            DataTable plain = GetData(false, columns, first, second);
-            DataTable linked = GetData(true, columns, first, second);
+            DataTable plain = GetData(false, columns, first, second, script);
+            DataTable linked = GetData(true, columns, first, second, script);
 
             Assert.Equal("<img border=\"0\" src=\"http://tests/a.png\"/>", plain.Rows[0]["Photo"]);
             Assert.Equal("<img border=\"0\" src=\"http://tests/b.png\"/>", plain.Rows[1]["Photo"]);
             Assert.Equal("<a href=\" http://tests/page\"><img border=\"0\" src=\"http://tests/a.png\"/></a>", linked.Rows[0]["Photo"]);
             Assert.Equal(DBNull.Value, linked.Rows[1]["Photo"]);
+            Assert.Equal(DBNull.Value, linked.Rows[2]["Photo"]);
             Assert.Equal("http://tests/a.png, http://tests/page", plain.Rows[0]["Photo_plain"]);
         }
 
@@ -101,6 +103,7 @@ namespace BriroMex.Tests
                 Field("Web", "Web", null),
                 Field("List", "List", null),
                 Field("WebList", "WebList", null),
+                Field("Title", "Title", null),
             };
 
             DataRow row = GetData(false, columns, new[] { Web, Orders, "1" }).Rows[0];
@@ -115,16 +118,18 @@ namespace BriroMex.Tests
             Assert.Equal("Root", row["Web"]);
             Assert.Equal("Orders", row["List_plain"]);
             Assert.Equal("Root Orders", row["WebList"]);
+            Assert.Equal("First", row["Title"]);
         }
 
         [Fact]
-        public void DropsARowWhoseListIsGone_AndKeepsTheOthers()
+        public void DropsARowWhoseListIsGoneOrThatTheUserMayNotView_AndKeepsTheOthers()
         {
             List<FieldInfo> columns = new List<FieldInfo> { Field("Title", "Title", "Text") };
 
             DataTable table = GetData(false, columns,
                 new[] { Web, Orders, "1" },
                 new[] { Web, Guid.NewGuid().ToString(), "1" },
+                new[] { Web, Orders, "4" },
                 new[] { Web, Orders, "2" });
 
             Assert.Equal(2, table.Rows.Count);

@@ -360,7 +360,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
 
                 foreach (var sRec in arrFields)
                 {
-                    if (sRec == "")
+                    if (sRec == "" || sRec.IndexOf(";") < 0)
                     {
                     }
                     else
@@ -369,7 +369,9 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                         string sName = sRec.Substring(0, index);
                         string sValue = sRec.Substring(index + 1);
 
-                        ListItem litem = new ListItem(sName, sValue);
+                        // The list writes an item's text into the page as it is, so the name is
+                        // HTML-encoded here.
+                        ListItem litem = new ListItem(HttpUtility.HtmlEncode(sName), sValue);
                         cbSelectedFields.Items.Add(litem);
                     }
                 }
@@ -557,8 +559,10 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                         }
                     }
                 }
-                catch
+                catch (Exception err)
                 {
+                    ShowError(err.Message);
+                    return false;
                 }
             }
 
@@ -616,8 +620,10 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                         }
                     }
                 }
-                catch
+                catch (Exception err)
                 {
+                    ShowError(err.Message);
+                    return false;
                 }
             }
 
@@ -642,6 +648,10 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                 catch (Exception err)
                 {
                     WriteToLog("FillSubWebs Error. URL: " + wb.Url + " Error: " + err.Message);
+                }
+                finally
+                {
+                    web.Dispose();
                 }
             }
 

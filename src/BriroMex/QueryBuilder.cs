@@ -172,7 +172,9 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                 errLabelCondition.Visible = false;
                 string[] sVal = sCondition.Split('|');
 
-                ListItem li = new ListItem(sVal[0], sVal[1]);
+                // The list writes an item's text into the page as it is, so the text is kept
+                // HTML-encoded; CreateQuery decodes it for the helper string.
+                ListItem li = new ListItem(HttpUtility.HtmlEncode(sVal[0]), sVal[1]);
 
                 rblConditions.Items.Add(li);
 
@@ -378,7 +380,8 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                     foreach (string sCondition in ssConditions)
                     {
                         string[] sTmp = sCondition.Split('^');
-                        ListItem li = new ListItem(sTmp[0], sTmp[1]);
+                        if (sTmp.Length < 2) continue;
+                        ListItem li = new ListItem(HttpUtility.HtmlEncode(sTmp[0]), sTmp[1]);
                         rblConditions.Items.Add(li);
                     }
                     CreateQuery();
@@ -393,13 +396,13 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             errLabel.Text = sError;
         }
 
-        private static string CurrentLogin()
+        internal static string CurrentLogin()
         {
             SPUser user = SPContext.Current.Web.CurrentUser;
             return user != null ? user.LoginName : null;
         }
 
-        private static bool UserCan(SPSecurableObject obj, string sLogin, SPBasePermissions perm)
+        internal static bool UserCan(SPSecurableObject obj, string sLogin, SPBasePermissions perm)
         {
             if (string.IsNullOrEmpty(sLogin)) return false;
             return (obj.GetUserEffectivePermissions(sLogin) & perm) == perm;
@@ -428,7 +431,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                 {
                     if (sHelper != "")
                         sHelper += "~";
-                    sHelper += rblConditions.Items[i].Text + "^" + rblConditions.Items[i].Value;
+                    sHelper += HttpUtility.HtmlDecode(rblConditions.Items[i].Text) + "^" + rblConditions.Items[i].Value;
                     if (i == 0)
                     {
                         sCAML = rblConditions.Items[i].Value;
@@ -520,6 +523,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
 
             qCond.WebID = new Guid(comboWebs.SelectedValue);
             string sLogin = CurrentLogin();
+            bool bResult = true;
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
@@ -540,11 +544,15 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                         }
                     }
                 }
-                catch { }
+                catch (Exception err)
+                {
+                    ShowError(err.Message);
+                    bResult = false;
+                }
             });
             if (comboLists.Items.Count > 0)
                 qCond.ListID = new Guid(comboLists.Items[0].Value);
-            return true;
+            return bResult;
         }
 
 
@@ -565,6 +573,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             qCond.WebID = new Guid(comboWebs.SelectedValue);
             qCond.ListID = new Guid(comboLists.SelectedValue);
             string sLogin = CurrentLogin();
+            bool bResult = true;
 
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
@@ -595,21 +604,32 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                         }
                     }
                 }
-                catch { }
+                catch (Exception err)
+                {
+                    ShowError(err.Message);
+                    bResult = false;
+                }
             });
-            return true;
+            return bResult;
         }
 
         private void FillSubWebs(SPWeb wb, string sLogin)
         {
             foreach (SPWeb web in wb.Webs)
             {
-                if (UserCan(web, sLogin, SPBasePermissions.ViewPages))
+                try
                 {
-                    ListItem li = new ListItem(web.Title, web.ID.ToString());
-                    comboWebs.Items.Add(li);
+                    if (UserCan(web, sLogin, SPBasePermissions.ViewPages))
+                    {
+                        ListItem li = new ListItem(web.Title, web.ID.ToString());
+                        comboWebs.Items.Add(li);
+                    }
+                    FillSubWebs(web, sLogin);
                 }
-                FillSubWebs(web, sLogin);
+                finally
+                {
+                    web.Dispose();
+                }
             }
         }
     }

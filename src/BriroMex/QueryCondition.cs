@@ -458,6 +458,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
         private void FillLookup(string sFieldDisplayName)
         {
             cbValue.Items.Clear();
+            string sLogin = QueryBuilder.CurrentLogin();
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 Guid lookupListID, lookupWebID;
@@ -477,10 +478,11 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                     using (SPWeb lookupWeb = site.OpenWeb(lookupWebID))
                     {
                         SPList lookupList = lookupWeb.Lists[lookupListID];
-                        // Every item of the target list becomes an option, shown by its text in
-                        // the lookup's display column.
+                        // Every item of the target list that the current user may view becomes an
+                        // option, shown by its text in the lookup's display column.
                         foreach (SPListItem listItem in lookupList.Items)
-                            cbValue.Items.Add(listItem[lookupFieldName].ToString());
+                            if (QueryBuilder.UserCan(listItem, sLogin, SPBasePermissions.ViewListItems))
+                                cbValue.Items.Add(Convert.ToString(listItem[lookupFieldName]));
                     }
                 }
             });

@@ -11,12 +11,13 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
     {
         public static DataTable GetData(string webURL, DataTable dtSource, List<FieldInfo> columns, wsrSearchScope searchScope, bool PictDescAsLink)
         {
-            // The UI culture comes from the page's web and is read before the elevated block,
-            // because the block opens its own site objects.
+            // The UI culture and the current user's login come from the page's web and are read
+            // before the elevated block, because the block opens its own site objects.
             Thread.CurrentThread.CurrentUICulture = SPContext.Current.Web.Locale;
+            string sLogin = QueryBuilder.CurrentLogin();
             DataTable resultTable = new DataTable();
             // Everything inside runs with elevated rights. The SPSite is created here so it
-            // carries them, which lets items be read on sites the current user may not reach.
+            // carries them; each item is shown only when the current user may view it.
             SPSecurity.RunWithElevatedPrivileges(delegate()
             {
                 using (SPSite site = new SPSite(webURL))
@@ -58,7 +59,8 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                     {
                         // Any failure for a source row drops that whole row without a trace. This
                         // covers a bad WebId or ListId, a deleted web or list, or a missing item
-                        // ID. The row is only added at the end of this block.
+                        // ID. An item that the current user may not view is dropped the same way.
+                        // The row is only added at the end of this block.
                         try
                         {
                             DataRow rb = dt.NewRow();
@@ -67,6 +69,8 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                             {
                                 SPList list = web.Lists[new Guid(row["ListId"].ToString())];
                                 SPListItem item = list.GetItemById((int.Parse(row["ID"].ToString())));
+                                if (!QueryBuilder.UserCan(item, sLogin, SPBasePermissions.ViewListItems))
+                                    continue;
                                 for (int i = 0; i < columns.Count; i++)
                                 {
                                     // A failure in one column blanks that column's display value
@@ -150,11 +154,9 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                                                 {
                                                     rb[columns[i].FieldInnerName + "_plain"] = item.Fields[columns[i].FieldDisplayName].GetFieldValueAsText(item[columns[i].FieldInnerName]);
                                                 }
-                                                // FieldType is not checked for null here. When it is
-                                                // empty this throws, the catch below blanks the
-                                                // display value, and the `_plain` value set above
-                                                // remains.
-                                                if (columns[i].FieldType.ToUpper() == "URL" && ((SPFieldUrl)item.Fields[columns[i].FieldDisplayName]).DisplayFormat == SPUrlFieldFormatType.Image)
+                                                // A field without a FieldType is shown as the field's
+                                                // HTML, as other types are.
+                                                if ((columns[i].FieldType ?? "").ToUpper() == "URL" && ((SPFieldUrl)item.Fields[columns[i].FieldDisplayName]).DisplayFormat == SPUrlFieldFormatType.Image)
                                                 {
                                                     // An image URL field value has the form "url,
                                                     // description". Part 0 is the picture source, and
@@ -162,9 +164,12 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                                                     string[] arrTemp = item[columns[i].FieldDisplayName].ToString().Split(',');
                                                     if (PictDescAsLink)
                                                     {
-                                                        // With PictDescAsLink set and no second part, the
-                                                        // display value is left unset for this column.
-                                                        if (arrTemp.Length > 1 && arrTemp[1] != "")
+                                                        // With PictDescAsLink set and no second part that is an
+                                                        // http or https address, the display value is left unset
+                                                        // for this column.
+                                                        Uri uriLink;
+                                                        if (arrTemp.Length > 1 && arrTemp[1] != "" && Uri.TryCreate(arrTemp[1].Trim(), UriKind.Absolute, out uriLink)
+                                                            && (uriLink.Scheme == Uri.UriSchemeHttp || uriLink.Scheme == Uri.UriSchemeHttps))
                                                             rb[columns[i].FieldInnerName] = "<a href=\"" + HttpUtility.HtmlEncode(arrTemp[1]) + "\"><img border=\"0\" src=\"" + HttpUtility.HtmlEncode(arrTemp[0]) + "\"/></a>";
                                                     }
                                                     else
@@ -172,7 +177,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                                                         rb[columns[i].FieldInnerName] = "<img border=\"0\" src=\"" + HttpUtility.HtmlEncode(arrTemp[0]) + "\"/>";
                                                     }
                                                 }
-                                                else if (columns[i].FieldType.ToLower() == "datetime")
+                                                else if ((columns[i].FieldType ?? "").ToLower() == "datetime")
                                                 {
                                                     // The cast requires the stored value to be a
                                                     // DateTime. Anything else throws and the display
@@ -182,7 +187,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                                                     // separated by a space.
                                                     rb[columns[i].FieldInnerName] = dtTemp.ToShortDateString() + " " + dtTemp.ToShortTimeString();
                                                 }
-                                                else if (columns[i].FieldType.ToLower() == "dateonly")
+                                                else if ((columns[i].FieldType ?? "").ToLower() == "dateonly")
                                                 {
                                                     DateTime dtTemp = (DateTime)item[columns[i].FieldDisplayName];
                                                     rb[columns[i].FieldInnerName] = dtTemp.ToShortDateString();
