@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Xunit;
 
@@ -19,7 +20,7 @@ namespace BriroMex.Tests
         public void OkWritesTheSettingsBack_AndAReloadShowsThem()
         {
             browser.Post("btnApply", "tbRowsLimit", "50", "tbPageRowsLimit", "10", "cbGroupBy", "Web",
-                "Select Sorting Direction", "Desc", "Select search scope", "Entire Site Collection");
+                "Select Sorting Direction", "Desc", "Select search scope", "Entire Site Collection", "Filter By Audience", "on");
             browser.Get("default.aspx");
 
             Assert.Equal("50", browser.Value("tbRowsLimit"));
@@ -27,6 +28,21 @@ namespace BriroMex.Tests
             Assert.Equal("Web", browser.Value("cbGroupBy"));
             Assert.Equal("Desc", browser.Value("Select Sorting Direction"));
             Assert.Equal("Entire Site Collection", browser.Value("Select search scope"));
+            Assert.NotNull(browser.Control("Filter By Audience").SelectSingleNode("descendant-or-self::input[@checked]"));
+        }
+
+        [Fact]
+        public void AnOkThatLeavesTheFieldsAndHelperQuery_KeepsThemAsTheyWere()
+        {
+            const string fields = "Cost + Tax;Cost;Currency;True|";
+            const string helper = "Title Contains a + b^<Contains><FieldRef Name=\"Title\"/><Value Type=\"Text\">a + b</Value></Contains>";
+            browser.Post("btnApply", "tbFields", Uri.EscapeDataString(fields), "tbHelperQuery", Uri.EscapeDataString(helper));
+            browser.Get("default.aspx");
+            browser.Post("btnApply");
+            browser.Get("default.aspx");
+
+            Assert.Equal(fields, Uri.UnescapeDataString(browser.Value("tbFields")));
+            Assert.Equal(helper, Uri.UnescapeDataString(browser.Value("tbHelperQuery")));
         }
 
         [Fact]

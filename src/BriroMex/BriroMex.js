@@ -12,7 +12,7 @@ function wscv_dialog(url, onok) {
     window.open(url, "wscv_dialog", "width=800,height=640,resizable=yes,scrollbars=yes");
 }
 
-// The tool part writes tbFields and tbHelperQuery URL-path-encoded and URL-decodes what they post.
+// The tool part writes tbFields and tbHelperQuery URL-encoded and URL-decodes what they post.
 // FieldsConfig URL-decodes F once more after ASP.NET has decoded the query string.
 function wscv_selectfieldsclick(rp, btn) {
     var fields = wscv_sibling(btn, "btnSelectFields", "tbFields");

@@ -47,7 +47,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
         protected System.Web.UI.WebControls.TextBox tbQuery;
         /// <summary>
         /// The hidden field carries the display field list as a '|' separated string that the
-        /// client script fills in. It is written back to the part unchanged.
+        /// client script fills in, URL-encoded; the part's setter decodes it.
         /// </summary>
         protected System.Web.UI.HtmlControls.HtmlInputHidden tbFields;
         protected System.Web.UI.HtmlControls.HtmlInputHidden tbHelperQuery;
@@ -444,6 +444,17 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             this.cbContentTypes.SelectedValue = wp.ContentTypeId;
             tc.Controls.Add(this.cbContentTypes);
 
+            tr = new TableRow(); this.mainTable.Rows.Add(tr);
+            tc = new TableCell(); tc.ColumnSpan = 2; tr.Cells.Add(tc);
+            tc.CssClass = "UserSectionHead";
+            tc.Text = "Filter By Audience";
+
+            tr = new TableRow(); this.mainTable.Rows.Add(tr);
+            tc = new TableCell(); tc.ColumnSpan = 2; tr.Cells.Add(tc);
+            tc.CssClass = "UserSectionBody";
+            this.cbFilterByAudience.Checked = wp.FilterByAudience;
+            tc.Controls.Add(this.cbFilterByAudience);
+
             
             tr = new TableRow(); this.mainTable.Rows.Add(tr);
             tc = new TableCell(); tr.Cells.Add(tc);
@@ -514,9 +525,9 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
 
             tc.Controls.Add(this.btnBuildQuery);
             tc.Controls.Add(this.tbHelperQuery);
-            // The value is URL path encoded for the hidden field. ApplyChanges stores the posted
-            // value as it comes back, with no decoding on the server.
-            this.tbHelperQuery.Value = HttpUtility.UrlPathEncode(wp.HelperQuery);
+            // The value is URL-encoded for the hidden field, as the client script encodes it.
+            // ApplyChanges hands the posted value to the part's setter, which decodes it.
+            this.tbHelperQuery.Value = Uri.EscapeDataString(wp.HelperQuery);
             
           
             tr = new TableRow(); this.mainTable.Rows.Add(tr);
@@ -557,7 +568,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             tc.ColumnSpan = 3;
             tc.Controls.Add(this.btnSelectFields);
             tc.Controls.Add(this.tbFields);
-            this.tbFields.Value = HttpUtility.UrlPathEncode(wp.DisplayFields);
+            this.tbFields.Value = Uri.EscapeDataString(wp.DisplayFields);
 
   
         }
