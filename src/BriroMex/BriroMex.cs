@@ -283,17 +283,19 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             fileTypeIcons = new NameValueCollection();
             string directory = MapPathSecure("~/_layouts/");
             directory = Path.Combine(directory, @"..\xml\docicon.xml");
-            XmlReader reader = XmlReader.Create(directory);
-            reader.ReadToFollowing("ByExtension");
-            reader.ReadToFollowing("Mapping");
-            do
+            using (XmlReader reader = XmlReader.Create(directory))
             {
-                readOneNodeMapping(reader);
+                reader.ReadToFollowing("ByExtension");
+                reader.ReadToFollowing("Mapping");
+                do
+                {
+                    readOneNodeMapping(reader);
+                }
+                while (reader.ReadToNextSibling("Mapping"));
+                reader.ReadToFollowing("Default");
+                reader.ReadToFollowing("Mapping");
+                defaultIcon = reader.GetAttribute("Value");
             }
-            while (reader.ReadToNextSibling("Mapping"));
-            reader.ReadToFollowing("Default");
-            reader.ReadToFollowing("Mapping");
-            defaultIcon = reader.GetAttribute("Value");
         }
 
         protected void readOneNodeMapping(XmlReader reader)
@@ -403,6 +405,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                     break;
             }
 
+            int iCount = mFieldsList.Count;
             strFields = mFields.Split('|');
             foreach (string strMap in strFields)
             {
@@ -424,7 +427,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                 mFieldsList.Add(finfo);
             }
 
-            if (mFieldsList.Count == 0)
+            if (mFieldsList.Count == iCount)
             {
                 finfo = new FieldInfo();
                 finfo.FieldDisplayName = "Title";
@@ -664,8 +667,8 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                 else
                 {
                     hlnk = (HyperLink)e.Row.Cells[ind].Controls[0];
-                    hlnk.Attributes.Add("onclick", "\"DispDocItemExWithServerRedirect(this, event, 'FALSE', 'FALSE', 'FALSE', 'SharePoint.OpenDocuments.3', '1', '');return false;\"");
-                    hlnk.Attributes.Add("onmousedown", "\"return VerifyHref(this, event, '1', 'SharePoint.OpenDocuments.3', '');return false;\"");
+                    hlnk.Attributes.Add("onclick", "DispDocItemExWithServerRedirect(this, event, 'FALSE', 'FALSE', 'FALSE', 'SharePoint.OpenDocuments.3', '1', '');return false;");
+                    hlnk.Attributes.Add("onmousedown", "return VerifyHref(this, event, '1', 'SharePoint.OpenDocuments.3', '');return false;");
                     hlnk = null;
                     string strIcon = "";
                     try
@@ -708,7 +711,9 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             {
                 string d = DateTime.Today.ToString("yyyy-MM-dd") + "T12:00:00Z";
 
-                string me = SPContext.Current.Web.CurrentUser.Name;
+                // An anonymous visitor has no user, and [ME] then matches no one.
+                SPUser user = SPContext.Current.Web.CurrentUser;
+                string me = user != null ? user.Name : "";
                 string rval = mQuery;
 
                 if (mContentTypeID != "")
