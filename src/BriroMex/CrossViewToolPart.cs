@@ -166,8 +166,8 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             this.btnBuildQuery.Attributes.Add("onclick", "wscv_buildqueryclick('"+rp+"',this)");
             this.btnBuildQuery.Value = "Buid Query";
 
-            this.Init += new EventHandler(this.ListTickerToolPart_Init);
-            this.PreRender += new EventHandler(this.ListTickerToolPart_PreRender);
+            this.Init += new EventHandler(this.CrossViewToolPart_Init);
+            this.PreRender += new EventHandler(this.CrossViewToolPart_PreRender);
         }
 
         private void ShowError(string errMessage)
@@ -186,7 +186,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
         /// Registers the client script include once per page. All onclick and onchange handlers in
         /// this panel call functions from that script.
         /// </summary>
-        private void ListTickerToolPart_PreRender(object sender, EventArgs e)
+        private void CrossViewToolPart_PreRender(object sender, EventArgs e)
         {
             if (!this.Page.ClientScript.IsClientScriptBlockRegistered("CrossViewJS"))
             {
@@ -195,7 +195,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             
         }
 
-        private void ListTickerToolPart_Init(object sender, EventArgs e)
+        private void CrossViewToolPart_Init(object sender, EventArgs e)
         {
             // Fills the lists during Init so they hold their items before view state and posted
             // values are applied. SelectedValue set later in CreateChildControls needs the items
