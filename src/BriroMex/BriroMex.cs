@@ -311,7 +311,6 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
         private void FillViewFields()
         {
             string[] strFields;
-            string strF;
             string[] strF2;
             if (mFieldsList != null)
                 return;
@@ -411,9 +410,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
             {
                 if (strMap == "")
                     continue;
-                strF = strMap;
-
-                strF2 = strF.Split(';');
+                strF2 = strMap.Split(';');
 
                 finfo = new FieldInfo();
                 finfo.FieldDisplayName = strF2[0];
@@ -608,26 +605,26 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
 
             FillData();
 
-            Table m = new Table();
-            m.CellPadding = 0;
-            m.CellSpacing = 0;
-            m.Width = Unit.Percentage(100.0);
-            Controls.Add(m);
-            TableRow mr = new TableRow();
-            m.Rows.Add(mr);
-            TableCell md = new TableCell();
-            mr.Cells.Add(md);
-            Image mm = new Image();
-            mm.ImageUrl = "/_layouts/images/blank.gif";
-            md.CssClass = "ms-partline";
-            md.Controls.Add(mm);
+            Table footerTable = new Table();
+            footerTable.CellPadding = 0;
+            footerTable.CellSpacing = 0;
+            footerTable.Width = Unit.Percentage(100.0);
+            Controls.Add(footerTable);
+            TableRow footerRow = new TableRow();
+            footerTable.Rows.Add(footerRow);
+            TableCell footerCell = new TableCell();
+            footerRow.Cells.Add(footerCell);
+            Image blankImage = new Image();
+            blankImage.ImageUrl = "/_layouts/images/blank.gif";
+            footerCell.CssClass = "ms-partline";
+            footerCell.Controls.Add(blankImage);
 
-            mr = new TableRow();
-            m.Rows.Add(mr);
-            md = new TableCell();
-            md.Style.Add(HtmlTextWriterStyle.Display, "none");
-            mr.Cells.Add(md);
-            md.Text = "<H1>Lorlevo</H1>";
+            footerRow = new TableRow();
+            footerTable.Rows.Add(footerRow);
+            footerCell = new TableCell();
+            footerCell.Style.Add(HtmlTextWriterStyle.Display, "none");
+            footerRow.Cells.Add(footerCell);
+            footerCell.Text = "<H1>Lorlevo</H1>";
         }
 
         void gvStaticData_PageIndexChanging(object sender, GridViewPageEventArgs e)
@@ -651,12 +648,12 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                 ind = 1;
             if (e.Row.Cells[ind].Controls.Count > 0 && e.Row.Cells[ind].Controls[0] is HyperLink)
             {
-                string u = e.Row.Cells[ind-1].Text;
+                string iconText = e.Row.Cells[ind-1].Text;
                 HyperLink hlnk;
                 if (mListBaseType == "0")
                 {
-                    if (u != "" && u != "&nbsp;")
-                        e.Row.Cells[ind - 1].Text = "<a href='" + HttpUtility.HtmlAttributeEncode(u) + "' onmousedown=\"return VerifyHref(this, event, '1', 'SharePoint.OpenDocuments.3', '');return false;\" onclick=\"DispDocItemExWithServerRedirect(this, event, 'FALSE', 'FALSE', 'FALSE', 'SharePoint.OpenDocuments.3', '1', '');return false;\" tabIndex=1> <img border=0 src='/_layouts/images/attach.gif' style='cursor:pointer'  /></a>";
+                    if (iconText != "" && iconText != "&nbsp;")
+                        e.Row.Cells[ind - 1].Text = "<a href='" + HttpUtility.HtmlAttributeEncode(iconText) + "' onmousedown=\"return VerifyHref(this, event, '1', 'SharePoint.OpenDocuments.3', '');return false;\" onclick=\"DispDocItemExWithServerRedirect(this, event, 'FALSE', 'FALSE', 'FALSE', 'SharePoint.OpenDocuments.3', '1', '');return false;\" tabIndex=1> <img border=0 src='/_layouts/images/attach.gif' style='cursor:pointer'  /></a>";
                     else
                         e.Row.Cells[ind - 1].Text = "&nbsp;";
                     hlnk = (HyperLink)e.Row.Cells[ind].Controls[0];
@@ -673,7 +670,7 @@ namespace Lorlevo.SPS2010.WebParts.BriroMex
                     string strIcon = "";
                     try
                     {
-                        strIcon = fileTypeIcons[u];
+                        strIcon = fileTypeIcons[iconText];
                     }
                     catch
                     { }
